@@ -25,6 +25,16 @@ namespace Selvera.Destiny.LchConversion
 		private LchObject[] _objects;
 		private ImageReader _imgReader;
 
+		/// <summary>
+		/// One row of the region CSV.
+		/// </summary>
+		private struct RegionInfo
+		{
+			public String Name;
+			public bool IsWantedAsSample;
+			public float[] Curve;
+		}
+
 		public ImageGenerator (string rootPath, string csvName, string sampleXYZName)
 		{
 			_sourceRootPath = rootPath;

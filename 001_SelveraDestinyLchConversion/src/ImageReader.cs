@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Drawing;
-using System.Drawing.Imaging;
 
 namespace Selvera.Destiny.LchConversion
 {

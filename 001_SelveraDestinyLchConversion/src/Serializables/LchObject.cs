@@ -87,8 +87,8 @@ namespace Selvera.Destiny.LchConversion.Serializables
 				data [i] = 50;
 			}
 		
-			ColorReflectanceData refrectance = ColorReflectanceData.CreateColor (360, 10, SpectralDataKind.Measured, data);
-			NamedColor color = refrectance.ToNamedColor (null);
+			LchColor refrectance = ColorReflectanceData.CreateColor (360, 10, SpectralDataKind.Measured, data);
+			LchNamedColor color = refrectance.ToNamedColor (null);
 			header.Curve = color;
 
 			// With a zero base, the offsets InstallColors stores are the absolute values.

@@ -1,0 +1,11 @@
+using System.IO;
+
+namespace Selvera.Destiny.LchConversion.Serializables {
+    /// <summary>
+    /// The data part of a colour: a reflectance curve or an LCh point.
+    /// </summary>
+    public abstract class LchColorData {
+        public abstract LchColorData Copy();
+        public abstract void Serialize(BinaryWriter bw);
+    }
+}
