@@ -294,7 +294,7 @@ namespace DestinyCommunicator
                     if (showProgress)
                     {
                         //Start the progress window
-                        progressWindowManager.Start(LocalizationHandler.GetString("ID_WHITECALIB"), "SpectraVision", updateProgress, showViewer);
+                        progressWindowManager.Start(LocalizationHandler.GetString("ID_WHITECAL"), "SpectraVision", updateProgress, showViewer);
                     }
 
                     //Perform the White Calibration
@@ -341,7 +341,7 @@ namespace DestinyCommunicator
             }
 
             //Secnond White Calibration.
-            if(!ShowSampleViewAndGetUserInput(LocalizationHandler.GetString("ID_WHITECALIB"), "Place White Tile and click OK to continue...", showViewer)) return false;
+            if(!ShowSampleViewAndGetUserInput(LocalizationHandler.GetString("ID_WHITECAL"), "Place White Tile and click OK to continue...", showViewer)) return false;
 
             //Perform the White Calibration
             Result = CalibrateWhite();

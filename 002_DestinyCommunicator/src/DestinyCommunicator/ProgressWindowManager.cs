@@ -1,4 +1,3 @@
-using Selvera.Destiny.LchImageConverter;
 using Selvera.Destiny.ServiceModel;
 using System;
 using System.Linq;
