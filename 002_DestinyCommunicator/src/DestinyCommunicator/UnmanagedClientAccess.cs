@@ -600,6 +600,7 @@ namespace DestinyCommunicator
         {
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string path = Path.Combine(folder, "Destiny");
+            Directory.CreateDirectory(path);
             string file = Path.Combine(path, "Destiny.SerialAddress.csv");
             string[] mtFile = new string[0];
             if (File.Exists(file))
