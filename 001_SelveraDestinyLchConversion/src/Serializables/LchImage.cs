@@ -41,12 +41,14 @@ namespace Selvera.Destiny.LchConversion.Serializables {
         }
 
         /// <summary>
-        /// Objects are reinstalled, so they receive fresh IDs from the copied NextObjectId.
+        /// Objects are reinstalled, so they receive fresh IDs from the copied NextObjectId and are
+        /// counted once.
         /// Enumerating the stack top-first pushes them in reverse order.
         /// </summary>
         public LchImage Copy() {
             LchImage result = new LchImage();
             result.Header = Header.Copy();
+            result.Header.ObjectCount = 0; // Counted again as the objects are reinstalled.
             foreach(var obj in Objects) {
                 result.InstallObject(obj.Copy());
             }
