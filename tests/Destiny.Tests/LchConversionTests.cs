@@ -119,6 +119,7 @@ namespace Destiny.Tests
             Assert.Equal(4f - 6.2831855f, ColorMath.WrapHue(4f), 5);
             Assert.Equal(-4f + 6.2831855f, ColorMath.WrapHue(-4f), 5);
             Assert.Equal(3.1418f, ColorMath.WrapHue(3.1418f));    // within the tolerance of π
+            Assert.True(float.IsNaN(ColorMath.WrapHue(float.NaN)));
             Assert.Equal((float)Math.PI, ColorMath.DegreesToRadians(180f), 5);
             Assert.Equal(90f, ColorMath.RadiansToDegrees((float)Math.PI / 2), 4);
         }

@@ -10,7 +10,7 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
         }
 
         public static bool IsLessOrEqual(float value, float other, float tolerance) {
-            return !IsGreater(value, other, tolerance);
+            return value - other <= tolerance;
         }
 
         public static bool IsEqual(float value, float other, float tolerance) {
