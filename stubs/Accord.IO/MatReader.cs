@@ -18,15 +18,14 @@ namespace Accord.IO
         const int mxDOUBLE_CLASS = 6, mxSINGLE_CLASS = 7;
 
         readonly Dictionary<string, float[,]> _matrices = new Dictionary<string, float[,]>();
-        readonly bool _transpose;
 
         /// <summary>
-        /// With transpose set, each matrix is returned as float[columns, rows]. The lazy flag is
-        /// accepted for the callers' sake: the input is already in memory and is read at once.
+        /// Matrices are returned as float[rows, columns]; the only caller passes transpose false.
+        /// The lazy flag is accepted for the caller's sake: the input is already in memory and is
+        /// read at once.
         /// </summary>
         public MatReader(byte[] input, bool transpose, bool lazy)
         {
-            _transpose = transpose;
             if (input.Length < 128 || input[126] != 'I' || input[127] != 'M')
                 throw new FormatException("Not a little-endian level-5 MAT file.");
             ReadElements(input, 128, input.Length);
@@ -118,7 +117,7 @@ namespace Accord.IO
             string name = Encoding.ASCII.GetString(data, start, size);
 
             pos = ReadTag(data, pos, out type, out size, out start);
-            var matrix = _transpose ? new float[columns, rows] : new float[rows, columns];
+            var matrix = new float[rows, columns];
             // Values are stored column by column.
             for (int i = 0; i < rows * columns; i++)
             {
@@ -129,11 +128,7 @@ namespace Accord.IO
                     value = BitConverter.ToSingle(data, start + i * 4);
                 else
                     throw new NotSupportedException("Matrix data of type " + type + " is not supported.");
-                int row = i % rows, column = i / rows;
-                if (_transpose)
-                    matrix[column, row] = value;
-                else
-                    matrix[row, column] = value;
+                matrix[i % rows, i / rows] = value;
             }
             _matrices[name] = matrix;
         }

@@ -102,9 +102,12 @@ namespace DestinyService
             });
         }
 
-        // The driver never calls the operations below.
+        // The interactive calibration (ShowSampleViewAndGetUserInput) calls these two; this
+        // stand-in streams no images.
         public void StartStreamSampleViewer() { }
         public void StopStreamSampleViewer() { }
+
+        // The driver never calls the operations below.
         public void SVC_Init() { }
         public string TM_CaptureImageSet(bool deleteImages) { return ""; }
         public void FW_Home() { }

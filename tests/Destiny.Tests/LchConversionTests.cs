@@ -73,7 +73,7 @@ namespace Destiny.Tests
                 Assert.Equal(821 + 50 + 821, ReadUShort(reader));
             }
 
-            // Other masks, and other XYZ (b's top row is not one colour), give other objects.
+            // Other masks, and other XYZ (b's top row is not one color), give other objects.
             long Length(string folder, string file) => new FileInfo(Path.Combine(root, folder, file)).Length;
             Assert.NotEqual(Length("a", "Sky-3.lch"), Length("a", "Grass-3.lch"));
             Assert.NotEqual(Length("a", "Sky-3.lch"), Length("b", "Sky-3.lch"));
@@ -133,7 +133,7 @@ namespace Destiny.Tests
         }
 
         /// <summary>
-        /// Three pixels of one colour along a row become one run; the fourth colour is its own.
+        /// Three pixels of one color along a row become one run; the fourth color is its own.
         /// </summary>
         static LchObject CreateObject()
         {
@@ -148,7 +148,7 @@ namespace Destiny.Tests
         }
 
         [Fact]
-        public void LchObjectCreate_MergesARowOfOneColourAndSetsHueBoundaries()
+        public void LchObjectCreate_MergesARowOfOneColorAndSetsHueBoundaries()
         {
             LchObject obj = CreateObject();
 

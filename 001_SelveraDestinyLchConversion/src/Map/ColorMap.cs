@@ -4,7 +4,7 @@ using Selvera.Destiny.LchConversion.MathUtils;
 
 namespace Selvera.Destiny.LchConversion.Map {
     /// <summary>
-    /// One run of same-coloured pixels along a row, starting at StartX, StartY.
+    /// One run of same-colored pixels along a row, starting at StartX, StartY.
     /// </summary>
     public class ColorPixel {
         public Lch LCh { get; set; }
@@ -15,7 +15,7 @@ namespace Selvera.Destiny.LchConversion.Map {
     }
 
     /// <summary>
-    /// The pixels of one region with their colours and the bounds they span. Pixels has room for
+    /// The pixels of one region with their colors and the bounds they span. Pixels has room for
     /// the capacity given; slots past PixelCount stay null. An empty map keeps each minimum above
     /// its maximum.
     /// </summary>
@@ -63,7 +63,7 @@ namespace Selvera.Destiny.LchConversion.Map {
 
         /// <summary>
         /// Orders the first PixelCount pixels by hue, chroma and lightness, then by row and column,
-        /// so that one colour's pixels are together and its runs along a row follow each other.
+        /// so that one color's pixels are together and its runs along a row follow each other.
         /// </summary>
         public void Sort() {
             Array.Sort(Pixels, 0, (int)PixelCount, Comparer<ColorPixel>.Create((a, b) => {

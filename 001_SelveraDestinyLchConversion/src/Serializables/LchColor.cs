@@ -29,7 +29,7 @@ namespace Selvera.Destiny.LchConversion.Serializables {
     }
 
     /// <summary>
-    /// A colour without attributes, written as an attribute count of 0.
+    /// A color without attributes, written as an attribute count of 0.
     /// </summary>
     public class EmptyAttributeData {
         public uint Count { get { return 0; } }
@@ -44,7 +44,7 @@ namespace Selvera.Destiny.LchConversion.Serializables {
     }
 
     /// <summary>
-    /// A colour: header, data and attributes, written in that order.
+    /// A color: header, data and attributes, written in that order.
     /// </summary>
     public class LchColor {
         public LchColorHeader Header { get; internal set; }

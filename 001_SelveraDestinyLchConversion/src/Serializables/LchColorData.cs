@@ -2,7 +2,7 @@ using System.IO;
 
 namespace Selvera.Destiny.LchConversion.Serializables {
     /// <summary>
-    /// The data part of a colour: a reflectance curve or an LCh point.
+    /// The data part of a color: a reflectance curve or an LCh point.
     /// </summary>
     public abstract class LchColorData {
         public abstract LchColorData Copy();

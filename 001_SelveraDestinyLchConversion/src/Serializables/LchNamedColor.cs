@@ -2,7 +2,7 @@ using System.IO;
 
 namespace Selvera.Destiny.LchConversion.Serializables {
     /// <summary>
-    /// A colour with a name, written as the name then the colour.
+    /// A color with a name, written as the name then the color.
     /// </summary>
     public class LchNamedColor {
         public LchString Name { get; internal set; }
@@ -20,7 +20,7 @@ namespace Selvera.Destiny.LchConversion.Serializables {
 
     public static class LchColorExtensions {
         /// <summary>
-        /// A null name is kept as an empty string.
+        /// A null name stays null in the LchString, which writes it as length 0.
         /// </summary>
         public static LchNamedColor ToNamedColor(this LchColor color, string name)
             => new LchNamedColor { Name = new LchString(name), Color = color };

@@ -2,7 +2,7 @@ using System.IO;
 
 namespace Selvera.Destiny.LchConversion.Serializables {
     /// <summary>
-    /// One colour of an object: a lightness offset from the object's base lightness, its sRGB
+    /// One color of an object: a lightness offset from the object's base lightness, its sRGB
     /// value, and the pixel runs that have it.
     /// </summary>
     public class LchObjectLightness {

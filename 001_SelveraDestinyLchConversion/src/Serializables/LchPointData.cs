@@ -10,7 +10,7 @@ namespace Selvera.Destiny.LchConversion.Serializables {
             => new LchPointData { LCh = lch, Illuminant = illuminant, Observer = observer };
 
         /// <summary>
-        /// Wraps the point in a colour whose header marks it as point data, with empty attributes.
+        /// Wraps the point in a color whose header marks it as point data, with empty attributes.
         /// </summary>
         public static LchColor CreateColor(Lch lch, int illuminant, int observer) {
             return new LchColor {

@@ -23,6 +23,6 @@ for folder, dtype, compress, shift in (("a", numpy.float32, False, 0.0), ("b", n
         m = numpy.zeros((4, 3), dtype=dtype)  # indexed [x, y]
         for x in range(4):
             for y in range(3):
-                # In a the top row is one colour; in b it is not.
+                # In a the top row is one color; in b it is not.
                 m[x, y] = base + shift + (3 * x if shift or y else 0) + 11 * y
         scipy.io.savemat("Sample/%s/sampleXYZ_%s.mat" % (folder, axis), {"sampleXYZ_" + axis: m}, do_compression=compress)
