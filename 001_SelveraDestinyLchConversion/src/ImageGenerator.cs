@@ -152,8 +152,8 @@ namespace Selvera.Destiny.LchConversion
 
 		/// <summary>
 		/// One pass over the sample file: illuminant id, "width,height", weighting functions,
-		/// "maskWidth,maskHeight", then what GenerateObjects reads. Exceptions are logged and leave
-		/// success as it stood.
+		/// "maskWidth,maskHeight", then what GenerateObjects reads. Exceptions are logged and fail
+		/// the directory.
 		/// </summary>
 		void Generate__(object status)
 		{
@@ -209,9 +209,11 @@ namespace Selvera.Destiny.LchConversion
 						// lists, so _objects[i] belongs to _regions[i].
 						success &= ReadImageRegions (maskWidth, maskHeight);
 
-						success &= GenerateObjects (sr, imageWidth, imageHeight, path);
+						// The sample file names the illuminant only; the observer is the CIE 1931
+						// 2 degree one.
+						success &= GenerateObjects (sr, illumiantId, 2, path);
 
-						success &= ApplyCurves(imageWidth, imageHeight);
+						success &= ApplyCurves(illumiantId, 2);
 
 					}
 						
@@ -252,9 +254,9 @@ namespace Selvera.Destiny.LchConversion
 							obj.Header.YOffset += currentY;
 							images [j].InstallObject (obj);
 
-							// E.g. region "Sky" with illuminant 3 gives "Sky-3.lch"; an existing
-							// file is overwritten.
-							using (FileStream outputStream = new FileStream (Path.Combine (_targetRootPath, _regions [i].Name + "-" + illumiantId + ".lch"), FileMode.Create)) {
+							// E.g. region "Sky" with illuminant 3 gives "Sky-3.lch", and "Sky/Top"
+							// gives "Sky-Top-3.lch"; an existing file is overwritten.
+							using (FileStream outputStream = new FileStream (Path.Combine (_targetRootPath, name + "-" + illumiantId + ".lch"), FileMode.Create)) {
 								images [j++].WriteToStream (outputStream);
 							}
 
@@ -269,6 +271,7 @@ namespace Selvera.Destiny.LchConversion
 				var message = ex.Message;
 		
 				LogWriter.WriteToTextLogFile(ex, "ImageGenerator.Generate_()");
+				success = false;
 
 
 
@@ -411,18 +414,18 @@ namespace Selvera.Destiny.LchConversion
 			return true;
 		}
 
-		private bool GenerateObjects (StreamReader sr, int width, int height, string path)
+		private bool GenerateObjects (StreamReader sr, int illuminant, int observer, string path)
 		{
-			_objects = _imgReader.GenerateObjects (sr, width, height, path);
+			_objects = _imgReader.GenerateObjects (sr, illuminant, observer, path);
 
 			return true;
 		}
 
-		private bool ApplyCurves(int width, int height)
+		private bool ApplyCurves(int illuminant, int observer)
 		{
 			for (int i = 0; i < _regions.Length; i++) {
 				ColorReflectanceData data = ColorReflectanceData.Create(400, 10, SpectralDataKind.Measured, _regions [i].Curve);
-				_objects [i].SetBaseColor (data, width, height);
+				_objects [i].SetBaseColor (data, illuminant, observer);
 			}
 
 			return true;

@@ -25,11 +25,9 @@ namespace Selvera.Destiny.LchConversion {
         /// </summary>
         public static string LogFile {
             get { return LogWriter._logFile; }
-            // A value is stored only while the current path is null. Once a path is in place,
-            // assignments leave it unchanged.
             set {
                 lock(typeof(LogWriter)) {
-                    if(LogWriter._logFile == null) LogWriter._logFile = value;
+                    LogWriter._logFile = value;
                 }
             }
         }
@@ -128,7 +126,7 @@ namespace Selvera.Destiny.LchConversion {
             try {
                 // Any exception in this block, such as lacking rights to query or create the event
                 // source, is swallowed and reported as false, so logging never throws.
-                if(!EventLog.SourceExists(SYSTEM_ERROR_LOG)) EventLog.CreateEventSource(exception.Message, SYSTEM_ERROR_LOG);
+                if(!EventLog.SourceExists(SYSTEM_ERROR_LOG)) EventLog.CreateEventSource(SYSTEM_ERROR_LOG, SYSTEM_ERROR_LOG);
                 using(EventLog eventLog = new EventLog()) {
                     eventLog.Source = SYSTEM_ERROR_LOG;
                     eventLog.WriteEntry(exception.Message, EventLogEntryType.Error);

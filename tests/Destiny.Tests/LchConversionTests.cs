@@ -50,15 +50,21 @@ namespace Destiny.Tests
         public void Generate_WritesOneLchFilePerWantedRegionInEachFolderButState()
         {
             string root = CopySample();
+            // In b, Grass is named "Grass/Low", with its mask in a Grass folder.
+            string csv = Path.Combine(root, "b", "regions.csv");
+            File.WriteAllText(csv, File.ReadAllText(csv).Replace("\"Grass\"", "\"Grass/Low\""));
+            Directory.CreateDirectory(Path.Combine(root, "b", "Grass"));
+            File.Move(Path.Combine(root, "b", "Grass.png"), Path.Combine(root, "b", "Grass", "Low.png"));
 
             Assert.True(new ImageGenerator(root, "regions.csv", "sampleXYZ.txt").Generate());
 
-            foreach (string folder in new[] { "a", "b" })
-            {
-                var written = Directory.GetFiles(Path.Combine(root, folder), "*.lch").Select(Path.GetFileName).OrderBy(n => n);
-                Assert.Equal(new[] { "Grass-3.lch", "Sky-3.lch" }, written);
-            }
+            Assert.Equal(new[] { "Grass-3.lch", "Sky-3.lch" }, Directory.GetFiles(Path.Combine(root, "a"), "*.lch").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "Grass-Low-3.lch", "Sky-3.lch" }, Directory.GetFiles(Path.Combine(root, "b"), "*.lch").Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(Path.Combine(root, "state"), "*.lch"));
+
+            // Both objects' base colors are under illuminant 3 and the 2 degree observer.
+            string hex = BitConverter.ToString(File.ReadAllBytes(Path.Combine(root, "a", "Sky-3.lch")));
+            Assert.Equal(3, hex.Split(new[] { "00-00-00-03-00-00-00-02" }, StringSplitOptions.None).Length);
 
             using (var reader = new BinaryReader(File.OpenRead(Path.Combine(root, "a", "Sky-3.lch"))))
             {
@@ -101,6 +107,14 @@ namespace Destiny.Tests
 
             var flat = ColorReflectanceData.Create(400, 10, SpectralDataKind.Measured, Enumerable.Repeat(50f, 31).ToArray());
             Assert.Equal(50f, flat.ToXyz().Y, 3);
+            // A ramp gives the same XYZ at a 5, 10 or 20 nm interval.
+            Xyz Ramp(int interval) => ColorReflectanceData.Create(400, interval, SpectralDataKind.Measured, Enumerable.Range(0, 300 / interval + 1).Select(i => 20f + i * interval / 10f).ToArray()).ToXyz();
+            foreach (int interval in new[] { 5, 20 })
+            {
+                Assert.Equal(Ramp(10).X, Ramp(interval).X, 3);
+                Assert.Equal(Ramp(10).Y, Ramp(interval).Y, 3);
+                Assert.Equal(Ramp(10).Z, Ramp(interval).Z, 3);
+            }
 
             var white = new Xyz { X = 95.047f, Y = 100f, Z = 108.883f };
             Lch lch = white.ToLab().ToLch();
@@ -112,7 +126,7 @@ namespace Destiny.Tests
 
             var rgb = new Rgb { R = 200, G = 120, B = 30 };
             Xyz xyz = rgb.ToXyz();
-            Rgb again = new Xyz { X = xyz.X / 100, Y = xyz.Y / 100, Z = xyz.Z / 100 }.ToRgb();
+            Rgb again = xyz.ToRgb();
             Assert.Equal(new[] { 200, 120, 30 }, new int[] { again.R, again.G, again.B });
             Assert.Equal(100f, new Rgb { R = 255, G = 255, B = 255 }.ToXyz().Y, 3);
 
@@ -168,14 +182,15 @@ namespace Destiny.Tests
         }
 
         [Fact]
-        public void LchObjectCreate_EmptyMapHasNoHuesAndWritesNothing()
+        public void LchObjectCreate_EmptyMapHasNoHuesAndWritesItsHeaderWithAHueCountOf0()
         {
             LoadSampleWeightingFunctions();
             var obj = LchObject.Create(new ColorMap(3, 3, 1), "none", 4, 2);
             Assert.Equal(0u, obj.HueCount);
             var stream = new MemoryStream();
             obj.Serialize(new BinaryWriter(stream));
-            Assert.Equal(0, stream.Length);
+            Assert.True(stream.Length > 4);
+            Assert.Equal(new byte[4], stream.ToArray().Skip((int)stream.Length - 4));
         }
 
         [Fact]
@@ -228,6 +243,18 @@ namespace Destiny.Tests
             Assert.Contains("Error:       outer " + id, log);
             Assert.Contains("*****InnerException*****", log);
             Assert.Contains("Error:       inner " + id, log);
+
+            string custom = Path.Combine(Path.GetTempPath(), "log-" + id + ".log");
+            LogWriter.LogFile = custom;
+            try
+            {
+                Assert.True(LogWriter.WriteToTextLogFile("custom " + id));
+            }
+            finally
+            {
+                LogWriter.LogFile = LogWriter.LOG_FILE;
+            }
+            Assert.Contains("Message:     custom " + id, File.ReadAllText(custom));
         }
     }
 }

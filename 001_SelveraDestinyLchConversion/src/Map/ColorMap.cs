@@ -36,15 +36,10 @@ namespace Selvera.Destiny.LchConversion.Map {
         public float MinC { get; private set; } = float.MaxValue;
         public float MaxC { get; private set; } = float.MinValue;
 
-        /// <summary>
-        /// The LCh comes from the XYZ as it is; the RGB from the XYZ scaled to 0–1, since ToRgb
-        /// expects the scale that ToXyz(Rgb) divides out.
-        /// </summary>
         public void AddPixel(Xyz xyz, ushort x, ushort y, ushort runLength) {
-            var scaled = new Xyz { X = xyz.X / 100f, Y = xyz.Y / 100f, Z = xyz.Z / 100f };
             var pixel = new ColorPixel {
                 LCh = xyz.ToLab().ToLch(),
-                RGB = scaled.ToRgb(),
+                RGB = xyz.ToRgb(),
                 StartX = x,
                 StartY = y,
                 RunLength = runLength

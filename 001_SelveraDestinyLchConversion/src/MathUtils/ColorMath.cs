@@ -81,9 +81,9 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
 
         #region Public Methods
         /// <summary>
-        /// Integrates the curve against the weighting tables over 360–780 nm in steps of Interval,
-        /// which must be positive. Outside its own range, both the curve and each table reuse their
-        /// end values.
+        /// Integrates the curve against the weighting tables over 360–780 nm in the tables' 10 nm
+        /// steps; the curve, whose Interval must be positive, is read at each step, linearly between
+        /// its points. Outside its own range, both the curve and each table reuse their end values.
         /// </summary>
         public static Xyz ToXyz(this ColorReflectanceData source) {
             float x = 0.0f, y = 0.0f, z = 0.0f, k = 0.0f;
@@ -101,11 +101,11 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
                 cis = 0,
                 cie = (int)source.Points - 1;
             int bars = 360,
-                bare = bars + (xbar.Length - 1) * interval,
+                bare = bars + (xbar.Length - 1) * 10,
                 bars_ci = 0,
                 bare_ci = xbar.Length - 1;
             float xw, yw, zw, rd;
-            for(int i = 360; i <= 780; i += interval) {
+            for(int i = 360; i <= 780; i += 10) {
                 if(i < bars) {
                     xw = xbar[bars_ci];
                     yw = ybar[bars_ci];
@@ -129,7 +129,8 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
                     rd = source.Curve[cie];
                 }
                 else {
-                    rd = (float)source.Curve[ci++];
+                    ci = (i - wls) / interval;
+                    rd = source.Curve[ci] + (source.Curve[Math.Min(ci + 1, cie)] - source.Curve[ci]) * ((i - wls) % interval) / interval;
                 }
 
                 k += yw;
@@ -170,10 +171,11 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
         }
 
         /// <summary>
-        /// Result components are on a 0–255 scale and are not clamped before the cast.
+        /// Input is on ToXyz(Rgb)'s scale, white Y ≈ 100. Result components are on a 0–255 scale
+        /// and are not clamped before the cast.
         /// </summary>
         public static Rgb ToRgb(this Xyz source) {
-            double[] xyzSource = { source.X, source.Y, source.Z };
+            double[] xyzSource = { source.X / 100.0, source.Y / 100.0, source.Z / 100.0 };
             double rr = MatrixMath.DotProduct(xyzSource, _xyzToRgbXVector),
                 gg = MatrixMath.DotProduct(xyzSource, _xyzToRgbYVector),
                 bb = MatrixMath.DotProduct(xyzSource, _xyzToRgbZVector);

@@ -17,11 +17,12 @@ namespace Selvera.Destiny.LchConversion.Serializables {
         public Stack<LchObject> Objects { get; internal set; }
 
         /// <summary>
-        /// Both start at the maximum so that the first installed object sets the minimums.
+        /// Both minimums start at the maximum so that the first installed object sets them.
         /// </summary>
         private uint
             _currentMinX = uint.MaxValue, // Some large value so that the next check will flag us.
-            _currentMinY = uint.MaxValue; // Ditto.
+            _currentMinY = uint.MaxValue, // Ditto.
+            _currentMaxX, _currentMaxY;
 
         private LchImage() {
             Objects = new Stack<LchObject>();
@@ -66,11 +67,13 @@ namespace Selvera.Destiny.LchConversion.Serializables {
             Objects.Push(obj);
             _currentMinX = Math.Min(_currentMinX, (uint)obj.Header.XOffset);
             _currentMinY = Math.Min(_currentMinY, (uint)obj.Header.YOffset);
-            // The extent is measured from the smallest offset seen so far. Example: an object at X
-            // 10 with width 50 gives 50. A later one at X 5 with width 20 gives 20 + 5 − 5 = 20,
-            // so the width stays 50.
-            Header.ImageWidth = Math.Max(Header.ImageWidth, (ushort)(obj.Header.Width + obj.Header.XOffset - _currentMinX));
-            Header.ImageHeight = Math.Max(Header.ImageHeight, (ushort)(obj.Header.Height + obj.Header.YOffset - _currentMinY));
+            _currentMaxX = Math.Max(_currentMaxX, (uint)(obj.Header.XOffset + obj.Header.Width));
+            _currentMaxY = Math.Max(_currentMaxY, (uint)(obj.Header.YOffset + obj.Header.Height));
+            // The extent runs from the smallest offset to the farthest edge seen so far. Example:
+            // an object at X 10 with width 50 gives 50. A later one at X 5 with width 20 gives
+            // 60 − 5 = 55.
+            Header.ImageWidth = Math.Max(Header.ImageWidth, (ushort)(_currentMaxX - _currentMinX));
+            Header.ImageHeight = Math.Max(Header.ImageHeight, (ushort)(_currentMaxY - _currentMinY));
         }
 
         /// <summary>

@@ -199,18 +199,18 @@ namespace Selvera.Destiny.LchConversion.Serializables
 		}
 
 		/// <summary>
-		/// An object without hues writes nothing, not even its header. Order: header, big-endian
-		/// hue count, hues.
+		/// An object without hues writes its header and a hue count of 0, so that it matches the
+		/// image's object count. Order: header, big-endian hue count, hues.
 		/// </summary>
 		public void Serialize(BinaryWriter bw)
 		{
+				Header.Serialize (bw);
+
+				bw.Write (HueCount.ToBigEndian ());
 			if (Hues == null) {
 				return;
 			}
 
-				Header.Serialize (bw);
-
-				bw.Write (HueCount.ToBigEndian ());
 				foreach (LchObjectHue hue in Hues) {
 					hue.Serialize (bw);
 				}
