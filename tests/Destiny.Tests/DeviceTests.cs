@@ -68,10 +68,19 @@ namespace Destiny.Tests
             Assert.Equal(new[] { _uri, Serial, "SpectraVision", "1.0.0" }, new[] { uriInOut, serialInOut, nameOut, versionOut });
             Assert.Equal(31, description.len);
 
-            // With neither an address nor a serial left, only the device dialog could connect.
+            // With neither an address nor a serial left, only the device dialog could connect; it
+            // fails here, and the driver's assembly resolve handler is removed all the same.
             UnmanagedClientAccess.spDeleteURI();
             uriInOut = serialInOut = "";
+            int handlers = ResolveHandlerCount();
             Assert.Equal(0, UnmanagedClientAccess.spInitialize(ref uriInOut, ref serialInOut, ref nameOut, ref versionOut, ref lang, ref parameters, ref description));
+            Assert.Equal(handlers, ResolveHandlerCount());
+        }
+
+        static int ResolveHandlerCount()
+        {
+            var field = typeof(AppDomain).GetField("AssemblyResolve", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            return ((Delegate)field.GetValue(AppDomain.CurrentDomain))?.GetInvocationList().Length ?? 0;
         }
 
         [Fact]
@@ -128,21 +137,22 @@ namespace Destiny.Tests
         public void DstySelect_HandsThePathAndUriToTheProgram()
         {
             Connect();
-            // A DSTY_Select of the test's own, found first on PATH, records what it is given.
-            string bin = Path.Combine(_profile, "bin"), received = Path.Combine(_profile, "received.txt");
-            Directory.CreateDirectory(bin);
-            string program = Path.Combine(bin, "DSTY_Select");
+            // A DSTY_Select of the test's own beside the driver, started from another folder,
+            // records what it is given.
+            string received = Path.Combine(_profile, "received.txt");
+            string program = Path.Combine(Path.GetDirectoryName(typeof(UnmanagedClientAccess).Assembly.Location), "DSTY_Select");
             File.WriteAllText(program, "#!/bin/sh\nread -r p\nread -r u\nprintf '%s\\n' \"$1\" \"$p\" \"$u\" > '" + received + "'\n");
             System.Diagnostics.Process.Start("chmod", "+x " + program).WaitForExit();
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            string folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _profile;
             try
             {
                 Assert.Equal(1, UnmanagedClientAccess.DSTY_Select("/samples/one"));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", path);
+                Environment.CurrentDirectory = folder;
+                File.Delete(program);
             }
             Assert.Equal(new[] { "ENU", "/samples/one", _uri }, File.ReadAllLines(received));
         }

@@ -215,11 +215,12 @@ namespace DestinyCommunicator
         /// <param name="e">SampleImageAvailableEventArgs</param>
         public void RaiseSampleImageAvailableHandler(object sender, SampleImageAvailableEventArgs e)
         {
+            // Cached in arrival order for any window that Start opens later; each task shows the
+            // latest image, whatever order the tasks run in.
+            _cachedImage = e.Image;
             Task.Factory.StartNew(() =>
             {
-                // Cached for any window that Start opens later.
-                _cachedImage = e.Image;
-                NewImageAvailable(this, e);
+                NewImageAvailable(this, new SampleImageAvailableEventArgs { Image = _cachedImage });
             });
         }
 

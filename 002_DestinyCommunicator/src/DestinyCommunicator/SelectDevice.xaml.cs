@@ -79,6 +79,8 @@ namespace DestinyCommunicator
       Addresses = GetDeviceListFromCache(GetDeviceCacheFile());
       discoveryProxy.FindAsync(criterion);
       FindProgress = true;
+      // Closing the dialog, by selecting or cancelling, ends a running search and frees its socket.
+      Closed += (s, e) => ((ICommunicationObject)discoveryProxy).Abort();
     }
     private void SaveDeviceList(ObservableCollection<DiscoveredDeviceInfo> Addresses, string file)
     {
@@ -142,6 +144,11 @@ namespace DestinyCommunicator
         {
           ((IClientChannel)SVC).Close();
           SVCFactory.Close();
+        }
+        else
+        {
+          ((IClientChannel)SVC).Abort();
+          SVCFactory.Abort();
         }
       }
       // Any failure to open or to read the name drops the device rather than stopping the search

@@ -66,57 +66,63 @@ namespace DestinyCommunicator
 
         /// <summary>
         /// Connection order: the remembered URI first, then the passed serial number, then plain
-        /// discovery. The resolve handler is attached only for the duration of this call.
+        /// discovery. The resolve handler is attached only for the duration of this call, also
+        /// when it throws.
         /// </summary>
         private static DestinyCommunicator CreateCommunicator()
         {
 
             ResolveEventHandler handler = new ResolveEventHandler(MyResolveEventHandler);     
             AppDomain.CurrentDomain.AssemblyResolve += handler;
-
-            Tuple<bool, DestinyCommunicator> retVal = null;
-            if (uri != null)
-                retVal = DestinyAPI.CreateCommunicator(uri);
-            else if (passedSerial != "" && uri == null)
-                retVal = DestinyAPI.CreateCommunicator2(passedSerial);
-            else
-                retVal = DestinyAPI.CreateCommunicator();
-            string name = "";
-            // A communicator that reports an empty device name is treated as stale: the saved
-            // device list is deleted and plain discovery retried. The loop only ends once a call
-            // fails or a name is returned.
-            do
+            try
             {
-                if (retVal.Item1)
-                {
-
-                    name = retVal.Item2.GetDeviceName();
-                    if (name == "")
-                    {
-                        string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                        string file = Path.Combine(System.IO.Path.Combine(folder, "Destiny"), "Destiny.DeviceList.csv");
-                        if (File.Exists(file))
-                            File.Delete(file);
-
-                        retVal = DestinyAPI.CreateCommunicator();
-                    }
-
-                }
+                Tuple<bool, DestinyCommunicator> retVal = null;
+                if (uri != null)
+                    retVal = DestinyAPI.CreateCommunicator(uri);
+                else if (passedSerial != "" && uri == null)
+                    retVal = DestinyAPI.CreateCommunicator2(passedSerial);
                 else
+                    retVal = DestinyAPI.CreateCommunicator();
+                string name = "";
+                // A communicator that reports an empty device name is treated as stale: the saved
+                // device list is deleted and plain discovery retried. The loop only ends once a call
+                // fails or a name is returned.
+                do
                 {
-                    // A failed targeted connection falls back to discovery once; if that fails too
-                    // the loop exits because Item1 is false.
-                    if (passedSerial != "" || uri != null)
-                        retVal = DestinyAPI.CreateCommunicator();
-                }
-            } while (retVal.Item1 && name == "");
-        
-            if(retVal.Item1)
-                uri = retVal.Item2._endpoint.Uri.ToString();
-            AppDomain.CurrentDomain.AssemblyResolve -= handler;
-            if (retVal.Item1)
-                return retVal.Item2;
-            return null;
+                    if (retVal.Item1)
+                    {
+
+                        name = retVal.Item2.GetDeviceName();
+                        if (name == "")
+                        {
+                            string folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                            string file = Path.Combine(System.IO.Path.Combine(folder, "Destiny"), "Destiny.DeviceList.csv");
+                            if (File.Exists(file))
+                                File.Delete(file);
+
+                            retVal = DestinyAPI.CreateCommunicator();
+                        }
+
+                    }
+                    else
+                    {
+                        // A failed targeted connection falls back to discovery once; if that fails too
+                        // the loop exits because Item1 is false.
+                        if (passedSerial != "" || uri != null)
+                            retVal = DestinyAPI.CreateCommunicator();
+                    }
+                } while (retVal.Item1 && name == "");
+
+                if(retVal.Item1)
+                    uri = retVal.Item2._endpoint.Uri.ToString();
+                if (retVal.Item1)
+                    return retVal.Item2;
+                return null;
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= handler;
+            }
 
         }
 
@@ -457,7 +463,7 @@ namespace DestinyCommunicator
             string currentPath = System.IO.Path.GetDirectoryName(curAssem.Location);
 
             Process process = new Process();
-            process.StartInfo.FileName = "DSTY_Select";
+            process.StartInfo.FileName = System.IO.Path.Combine(currentPath, "DSTY_Select");
             process.StartInfo.Arguments = matlabLang;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
@@ -468,7 +474,7 @@ namespace DestinyCommunicator
             // uri is set by CreateCommunicator whenever it succeeds, so it is non-null here.
             process.StandardInput.Write(string.Format("{0}\n", uri.ToString()));
 
-            ActivateApp(process.StartInfo.FileName);
+            ActivateApp(System.IO.Path.GetFileName(process.StartInfo.FileName));
             do
             {
                 process.WaitForExit(1000);
@@ -594,7 +600,7 @@ namespace DestinyCommunicator
 
         /// <summary>
         /// Keeps one "address,serial" line per serial in the serial address file, replacing the
-        /// first line that contains the serial or appending a new one.
+        /// first line that ends with ",serial" or appending a new one.
         /// </summary>
         private static void SaveSerialNumber(string serial, string address)
         {
@@ -609,7 +615,7 @@ namespace DestinyCommunicator
             bool isAlready = false;
             for (int i = 0; i < mtFile.Length; i++)
             {
-                if (mtFile[i].Contains(serial))
+                if (mtFile[i].EndsWith("," + serial))
                 {
                     isAlready = true;
                     mtFile[i] = address + "," + serial;
