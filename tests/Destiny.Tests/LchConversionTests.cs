@@ -109,11 +109,13 @@ namespace Destiny.Tests
             Assert.Equal(50f, flat.ToXyz().Y, 3);
             // A ramp gives the same XYZ at a 5, 10 or 20 nm interval.
             Xyz Ramp(int interval) => ColorReflectanceData.Create(400, interval, SpectralDataKind.Measured, Enumerable.Range(0, 300 / interval + 1).Select(i => 20f + i * interval / 10f).ToArray()).ToXyz();
+            Xyz ten = Ramp(10);
             foreach (int interval in new[] { 5, 20 })
             {
-                Assert.Equal(Ramp(10).X, Ramp(interval).X, 3);
-                Assert.Equal(Ramp(10).Y, Ramp(interval).Y, 3);
-                Assert.Equal(Ramp(10).Z, Ramp(interval).Z, 3);
+                Xyz other = Ramp(interval);
+                Assert.Equal(ten.X, other.X, 3);
+                Assert.Equal(ten.Y, other.Y, 3);
+                Assert.Equal(ten.Z, other.Z, 3);
             }
 
             var white = new Xyz { X = 95.047f, Y = 100f, Z = 108.883f };

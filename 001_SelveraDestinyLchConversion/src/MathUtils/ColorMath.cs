@@ -92,10 +92,8 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
                 ybar = _weightingFunctions[1],
                 zbar = _weightingFunctions[2];
 
-            // This is the curve index for 360 nm, or 0 when the curve starts at or above it.
-            // Example: first wavelength 340 at interval 10 gives 2.
-            int ci = Math.Max(0, (int)Math.Floor((360 - (int)source.FirstWavelength) / (double)interval)),
-                bari = 0, barj = 0, bark = 0;
+            // ci is the curve index at or below each step's wavelength inside the curve's range.
+            int ci, bari = 0, barj = 0, bark = 0;
             int wls = (int)source.FirstWavelength,
                 wle = (int)(wls + (source.Points - 1) * interval),
                 cis = 0,
