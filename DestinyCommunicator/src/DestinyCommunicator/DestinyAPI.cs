@@ -83,9 +83,8 @@ namespace DestinyCommunicator
 					return null;
 				}
 			}
-			catch(Exception exc)
+			catch(Exception)
 			{
-				string ll = exc.Message;
 				throw;
 			}
 		}

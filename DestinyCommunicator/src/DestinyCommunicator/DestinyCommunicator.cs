@@ -81,9 +81,8 @@ namespace DestinyCommunicator
                 }
                 else return null;
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                string Msg = err.Message;
                 throw;
             }
         }

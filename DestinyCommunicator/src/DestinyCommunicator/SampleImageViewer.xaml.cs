@@ -73,18 +73,18 @@ namespace DestinyCommunicator
         /// </summary>
         public void NewImageAvailable(object sender, SampleImageAvailableEventArgs e)
         {
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 LiveFeedImage.Source = CreateImage(e.Image);
-            }));
+            });
         }
 
         public void ProgressUpdater(object sender, ProgressEventArgs e)
         {
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 HandleMessage(e.Message.Message,e.Message.Band);
-            }));
+            });
         }
 
         /// <summary>
@@ -93,10 +93,10 @@ namespace DestinyCommunicator
         /// </summary>
         public void CanClose(object sender, EventArgs e)
         {
-            Dispatcher.Invoke((Action)(() => 
+            Dispatcher.Invoke(() =>
             {
                 Close();
-            }));
+            });
         }
 
         private void CancelClick(object sender, RoutedEventArgs e)

@@ -31,8 +31,6 @@ namespace DestinyCommunicator
         /// </summary>
         static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
-            Assembly dllAssembly = args.RequestingAssembly;
-
             Assembly curAssem = System.Reflection.Assembly.GetExecutingAssembly();
 
             string dllName = args.Name;
