@@ -58,7 +58,6 @@ namespace Selvera.Destiny.LchConversion
 		/// </summary>
 		private static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
 		{
-			var requestingAssembly = args.RequestingAssembly;
 			var executingAssembly = Assembly.GetExecutingAssembly();
 
 			string strTempAssmbPath = "";
@@ -110,8 +109,6 @@ namespace Selvera.Destiny.LchConversion
 				}
 			}
 			catch (System.Exception ex) {
-				var message = ex.Message;
-
 				LogWriter.WriteToTextLogFile (ex, "ImageGenerator.Generate() " + "file=" + path);
 
 
@@ -148,7 +145,7 @@ namespace Selvera.Destiny.LchConversion
 			return success;
 		}
 
-		int illumiantId;
+		int illuminantId;
 
 		/// <summary>
 		/// One pass over the sample file: illuminant id, "width,height", weighting functions,
@@ -170,7 +167,7 @@ namespace Selvera.Destiny.LchConversion
 
 						bool result;
 						
-						result = Int32.TryParse (sr.ReadLine (), styles, cultureInfo, out illumiantId);
+						result = Int32.TryParse (sr.ReadLine (), styles, cultureInfo, out illuminantId);
 
 
 						var line = sr.ReadLine ();
@@ -211,9 +208,9 @@ namespace Selvera.Destiny.LchConversion
 
 						// The sample file names the illuminant only; the observer is the CIE 1931
 						// 2 degree one.
-						success &= GenerateObjects (sr, illumiantId, 2, path);
+						success &= GenerateObjects (sr, illuminantId, 2, path);
 
-						success &= ApplyCurves(illumiantId, 2);
+						success &= ApplyCurves(illuminantId, 2);
 
 					}
 						
@@ -256,7 +253,7 @@ namespace Selvera.Destiny.LchConversion
 
 							// E.g. region "Sky" with illuminant 3 gives "Sky-3.lch", and "Sky/Top"
 							// gives "Sky-Top-3.lch"; an existing file is overwritten.
-							using (FileStream outputStream = new FileStream (Path.Combine (_targetRootPath, name + "-" + illumiantId + ".lch"), FileMode.Create)) {
+							using (FileStream outputStream = new FileStream (Path.Combine (_targetRootPath, name + "-" + illuminantId + ".lch"), FileMode.Create)) {
 								images [j++].WriteToStream (outputStream);
 							}
 
@@ -268,8 +265,6 @@ namespace Selvera.Destiny.LchConversion
 
 			catch (System.Exception ex)
 			{
-				var message = ex.Message;
-		
 				LogWriter.WriteToTextLogFile(ex, "ImageGenerator.Generate_()");
 				success = false;
 

@@ -69,8 +69,7 @@ namespace Selvera.Destiny.LchConversion
 									} 
 
 								} 
-								catch (Exception ex) {
-									var msg = ex.Message;
+								catch (Exception) {
 								}
 
 							}
