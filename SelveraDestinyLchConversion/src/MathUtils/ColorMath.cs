@@ -237,21 +237,21 @@ namespace Selvera.Destiny.LchConversion.MathUtils {
         /// </summary>
         public static float WrapHue(float rawHue) {
             float result = rawHue;
-            while(FloatMath.IsLessOrEqual(result, -3.1415927f, 0.000499f)) {
-                result += 6.2831855f;
+            while(FloatMath.IsLessOrEqual(result, -(float)Math.PI, 0.000499f)) {
+                result += 2 * (float)Math.PI;
             }
-            while(FloatMath.IsGreater(result, 3.1415927f, 0.000499f)) {
-                result -= 6.2831855f;
+            while(FloatMath.IsGreater(result, (float)Math.PI, 0.000499f)) {
+                result -= 2 * (float)Math.PI;
             }
             return result;
         }
 
         public static float DegreesToRadians(float degrees) {
-            return (float)(6.283185307179586 * degrees / 360.0);
+            return (float)(2 * Math.PI * degrees / 360.0);
         }
 
         public static float RadiansToDegrees(float radians) {
-            return (float)(360.0 * radians / 6.283185307179586);
+            return (float)(360.0 * radians / (2 * Math.PI));
         }
         #endregion Public Methods
 

@@ -30,9 +30,9 @@ namespace Selvera.Destiny.LchConversion.Serializables
 			LchObject obj = new LchObject ();
 				
 
-			bool xisTrue = map.Pixels.Any (px => px == null);
+			bool hasNullPixels = map.Pixels.Any (px => px == null);
 
-			if (xisTrue == true) {
+			if (hasNullPixels == true) {
 				map.Pixels = map.Pixels.Where (px => px != null).ToArray ();
 			}
 
@@ -87,8 +87,8 @@ namespace Selvera.Destiny.LchConversion.Serializables
 				data [i] = 50;
 			}
 		
-			LchColor refrectance = ColorReflectanceData.CreateColor (360, 10, SpectralDataKind.Measured, data);
-			LchNamedColor color = refrectance.ToNamedColor (null);
+			LchColor reflectance = ColorReflectanceData.CreateColor (360, 10, SpectralDataKind.Measured, data);
+			LchNamedColor color = reflectance.ToNamedColor (null);
 			header.Curve = color;
 
 			// With a zero base, the offsets InstallColors stores are the absolute values.
@@ -243,14 +243,14 @@ namespace Selvera.Destiny.LchConversion.Serializables
 			var pixelPrevious = lightnessLast;
 
 			for (int i = 1; i < map.PixelCount; i++) {
-				var nextPixel = lightnessLast;
+				var precedingPixel = lightnessLast;
 				lightnessLast = map.Pixels [i];
 
 				// Each pixel is compared with the one before it; h, C and L must all agree within
 				// 0.000499 to share a color.
-				if (FloatMath.IsEqual (lightnessLast.LCh.h, nextPixel.LCh.h, 0.000499f)) {
-					if (FloatMath.IsEqual (lightnessLast.LCh.C, nextPixel.LCh.C, 0.000499f)) {
-						if (FloatMath.IsEqual (lightnessLast.LCh.L, nextPixel.LCh.L, 0.000499f)) {
+				if (FloatMath.IsEqual (lightnessLast.LCh.h, precedingPixel.LCh.h, 0.000499f)) {
+					if (FloatMath.IsEqual (lightnessLast.LCh.C, precedingPixel.LCh.C, 0.000499f)) {
+						if (FloatMath.IsEqual (lightnessLast.LCh.L, precedingPixel.LCh.L, 0.000499f)) {
 							runLength += lightnessLast.RunLength;
 
 							// A same-color pixel directly right of the current run on the same row
@@ -413,7 +413,7 @@ namespace Selvera.Destiny.LchConversion.Serializables
 			current = Hues [HueCount - 1].OffsetFromBaseHue;
 			next = Hues [0].OffsetFromBaseHue;
 
-			diff = 6.2831855f + next - current;
+			diff = 2 * (float)Math.PI + next - current;
 
 			if (diff > maxDiff) {
 				minHue = current;
